@@ -173,8 +173,6 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
             invalidNodes.Remove();
             nodesToModify.RemoveAll(invalidNodes.Contains);
 
-            if (nodesToModify.Count <= 0) return;
-
             //Remove all duplicates basis on duplicate criteria: M/Z, StartTime, EndTime, & IntensityThreshold
             var duplicateHash = new HashSet<string>();
             foreach (var node in nodesToModify)
