@@ -219,7 +219,7 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
                 // validation end
 
                 //External Instrument Builder Begin
-                var externalProcess = new Process();
+                using var externalProcess = new Process();
                 bool waitForExit = true;
 
                 string templateFile = options.MethodTemplate;
@@ -253,8 +253,14 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
                 // buffer.
                 externalProcess.BeginErrorReadLine();
                 // The name is stored so that DoTerminate, called from elsewhere, can find the
-                // running tool by process name.
-                _externalProcessName = externalProcess.ProcessName;
+                // running tool by process name. A tool that has already exited has no name to read.
+                try
+                {
+                    _externalProcessName = externalProcess.ProcessName;
+                }
+                catch (InvalidOperationException)
+                {
+                }
 
                 if (waitForExit)
                 {

@@ -169,7 +169,7 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
             }
 
             //remove any records for which start time >= end time
-            var invalidNodes = nodesToModify.Where(n => Convert.ToDouble(n.Element("StartTime")?.Value) >= Convert.ToDouble(n.Element("EndTime")?.Value)).ToList();
+            var invalidNodes = nodesToModify.Where(n => Convert.ToDouble(n.Element("StartTime")?.Value, CultureInfo.InvariantCulture) >= Convert.ToDouble(n.Element("EndTime")?.Value, CultureInfo.InvariantCulture)).ToList();
             invalidNodes.Remove();
             nodesToModify.RemoveAll(invalidNodes.Contains);
 
@@ -196,7 +196,7 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
         private static void AdjustValue(XElement targetNode, bool verifyLowLimit, double limit)
         {
             if (targetNode == null) return;
-            var value = Convert.ToDouble(targetNode.Value);
+            var value = Convert.ToDouble(targetNode.Value, CultureInfo.InvariantCulture);
             if (verifyLowLimit)
             {
                 if (value < limit)
@@ -291,9 +291,8 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
                 _logger?.LogWarning($"Module.Instrument - {massListType} reference = {currentReferenceCount} masses exceeds the limit. Take only {referenceAllowed} most intense masses");
                 if (referenceAllowed <= 0)
                 {
-                    // A limit of zero or less clears all children of the list's parent, not only
-                    // this list.
-                    myList.Parent?.RemoveNodes();
+                    // A limit of zero or less removes every record of this list.
+                    hashList.Remove();
                 }
                 else
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Brimerel.Xcalibur.Service.Module.Instrument
@@ -99,7 +100,7 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
 
             var valData = arrData[arrData.Length - 1];
 
-            return Convert.ToDouble(valData);
+            return Convert.ToDouble(valData, CultureInfo.InvariantCulture);
         }
 
         /// <summary>

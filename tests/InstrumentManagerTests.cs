@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -53,19 +54,32 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument.Tests
         [Fact]
         public void AppendClampsDeduplicatesRewritesMassListAndBuilds()
         {
-            var template = WriteTemplate(2, 1);
+            var template = WriteTemplate(2, 1, "30.5");
             WriteMassList(
-                new[] { "445.12 -2 10 1000", "501.77 20 45 1000", "445.12 -5 10 1000", "688.30 35 40 1000" },
-                new[] { "371.10 5 12 500", "390.20 30 31 500" });
+                new[] { "445.12 -2 10 1000", "501.77 20.5 45 1000", "445.12 -5 10 1000", "688.30 35 40 1000" },
+                new[] { "371.10 5 12.5 500", "390.20 30.5 31 500" });
             var manager = _container.Resolve<IInstrumentManager>();
             Assert.Same(manager, _container.Resolve<IInstrumentManager>());
 
-            manager.UpdateMethod(Inject(true));
+            // Method and mass list times are written with a dot, whatever the machine's culture.
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                manager.UpdateMethod(Inject(true));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
-            Assert.Equal(new[] { "445.12 0 10 1000", "501.77 20 30 1000" }, ReadRecords(Inclusion));
-            Assert.Equal(new[] { "371.10 5 12 500" }, ReadRecords(Exclusion));
+            Assert.Equal(new[] { "445.12 0 10 1000", "501.77 20.5 30.5 1000" }, ReadRecords(Inclusion));
+            Assert.Equal(new[] { "371.10 5 12.5 500" }, ReadRecords(Exclusion));
             Assert.Equal(template + string.Join("\n",
-                Inclusion + " 445.12 0 10 1000", Inclusion + " 501.77 20 30 1000", Exclusion + " 371.10 5 12 500") + "\n",
+                Inclusion + " 445.12 0 10 1000", Inclusion + " 501.77 20.5 30.5 1000", Exclusion + " 371.10 5 12.5 500") + "\n",
                 File.ReadAllText(OutputPath).Replace("\r\n", "\n"));
         }
 
@@ -107,6 +121,12 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument.Tests
             // Append: two masses of room keep the first two inclusion records, none of exclusion.
             WriteTemplate(129990, 8);
             WriteMassList(new[] { "445.12 1 10 1000", "501.77 2 10 1000", "688.30 3 10 1000" }, new[] { "371.10 5 12 500" });
+            manager.UpdateMethod(Inject(true));
+            Assert.Equal(new[] { "445.12 1 10 1000", "501.77 2 10 1000" }, ReadRecords(Inclusion));
+            Assert.Empty(ReadRecords(Exclusion));
+
+            // The same with both lists under one parent: clearing exclusion keeps inclusion.
+            WriteMassList(new[] { "445.12 1 10 1000", "501.77 2 10 1000", "688.30 3 10 1000" }, new[] { "371.10 5 12 500" }, true);
             manager.UpdateMethod(Inject(true));
             Assert.Equal(new[] { "445.12 1 10 1000", "501.77 2 10 1000" }, ReadRecords(Inclusion));
             Assert.Empty(ReadRecords(Exclusion));
@@ -182,9 +202,9 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument.Tests
             IsAppend = isAppend,
         };
 
-        private string WriteTemplate(int inclusionMasses, int exclusionMasses)
+        private string WriteTemplate(int inclusionMasses, int exclusionMasses, string endTime = "30")
         {
-            var text = new StringBuilder("[Orbitrap]\nGlobal Settings\n\nExperiment 1\nStart Time (min) = 0\nEnd Time (min) = 30\n");
+            var text = new StringBuilder($"[Orbitrap]\nGlobal Settings\n\nExperiment 1\nStart Time (min) = 0\nEnd Time (min) = {endTime}\n");
             foreach (var (name, count) in new[] { ("TargetedInclusionMassList", inclusionMasses), ("TargetedExclusionMassList", exclusionMasses) })
             {
                 text.Append($"\n{name}\nMass List Table\nCompound m/z Start End\n");
@@ -200,14 +220,17 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument.Tests
             return text.ToString();
         }
 
-        private void WriteMassList(IEnumerable<string> inclusion, IEnumerable<string> exclusion)
+        private void WriteMassList(IEnumerable<string> inclusion, IEnumerable<string> exclusion, bool oneParent = false)
         {
-            XElement List(string type, IEnumerable<string> records) => new XElement("Modification", new XElement("Experiment",
-                new XElement("MassListFilter", new XAttribute("MassListType", type), new XElement("MassList",
-                    records.Select(record => record.Split(' ')).Select(values => new XElement("MassListRecord",
-                        new XElement("MOverZ", values[0]), new XElement("StartTime", values[1]),
-                        new XElement("EndTime", values[2]), new XElement("IntensityThreshold", values[3])))))));
-            new XDocument(new XElement("MethodModifications", List(Inclusion, inclusion), List(Exclusion, exclusion))).Save(MassListPath);
+            XElement List(string type, IEnumerable<string> records) => new XElement("MassListFilter", new XAttribute("MassListType", type),
+                new XElement("MassList", records.Select(record => record.Split(' ')).Select(values => new XElement("MassListRecord",
+                    new XElement("MOverZ", values[0]), new XElement("StartTime", values[1]),
+                    new XElement("EndTime", values[2]), new XElement("IntensityThreshold", values[3])))));
+            XElement Modification(params XElement[] lists) => new XElement("Modification", new XElement("Experiment", lists));
+            var modifications = oneParent
+                ? new[] { Modification(List(Inclusion, inclusion), List(Exclusion, exclusion)) }
+                : new[] { Modification(List(Inclusion, inclusion)), Modification(List(Exclusion, exclusion)) };
+            new XDocument(new XElement("MethodModifications", modifications)).Save(MassListPath);
         }
 
         private string[] ReadRecords(string type) => XDocument.Load(MassListPath).Descendants("MassListRecord")
