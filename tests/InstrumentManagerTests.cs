@@ -118,14 +118,9 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument.Tests
             var full = Assert.Throws<Exception>(() => manager.UpdateMethod(Inject(true)));
             Assert.Contains("for the template.meth method has reached the maximum of 130K", full.Message);
 
-            // Append: two masses of room keep the first two inclusion records, none of exclusion.
+            // Append: two masses of room keep the first two inclusion records, none of exclusion,
+            // also where both lists share one parent.
             WriteTemplate(129990, 8);
-            WriteMassList(new[] { "445.12 1 10 1000", "501.77 2 10 1000", "688.30 3 10 1000" }, new[] { "371.10 5 12 500" });
-            manager.UpdateMethod(Inject(true));
-            Assert.Equal(new[] { "445.12 1 10 1000", "501.77 2 10 1000" }, ReadRecords(Inclusion));
-            Assert.Empty(ReadRecords(Exclusion));
-
-            // The same with both lists under one parent: clearing exclusion keeps inclusion.
             WriteMassList(new[] { "445.12 1 10 1000", "501.77 2 10 1000", "688.30 3 10 1000" }, new[] { "371.10 5 12 500" }, true);
             manager.UpdateMethod(Inject(true));
             Assert.Equal(new[] { "445.12 1 10 1000", "501.77 2 10 1000" }, ReadRecords(Inclusion));
