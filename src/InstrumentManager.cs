@@ -65,10 +65,10 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
                     var templateFilePath = string.IsNullOrEmpty(injection.Ms2TemplateMethodFullPath)
                         ? DataDirectoryFinder.GetCombinedTemplateInstrumentMethod()
                         : injection.Ms2TemplateMethodFullPath;
-                    var folderFilePath = Path.GetFileName(templateFilePath);
-                    if (folderFilePath != null)
+                    var templateFileName = Path.GetFileName(templateFilePath);
+                    if (templateFileName != null)
                     {
-                        string templateFile = Path.Combine(expFolder, folderFilePath);
+                        string templateFile = Path.Combine(expFolder, templateFileName);
                         options.MethodTemplate = templateFile;
                     }
 
@@ -155,10 +155,9 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
 
                 if (methodData == null)
                 {
-                    string unexpectedError = UnexpectedError;
-                    _logger?.LogError(unexpectedError);
+                    _logger?.LogError(UnexpectedError);
                     _logger?.LogError("Instrument Manager stopped.");
-                    var message = MethodUpdateError + "\n" + unexpectedError;
+                    var message = MethodUpdateError + "\n" + UnexpectedError;
                     throw new Exception(message);
                 }
 
@@ -183,10 +182,9 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
 
                     if (methodData.GrandTotalMasses > massListLimit)
                     {
-                        string massListExceed = MassListExceed;
-                        _logger?.LogError(massListExceed);
+                        _logger?.LogError(MassListExceed);
                         _logger?.LogError("Instrument Manager stopped.");
-                        var message = MethodUpdateError + "\n" + massListExceed;
+                        var message = MethodUpdateError + "\n" + MassListExceed;
                         throw new Exception(message);
                     }
                 }
@@ -196,10 +194,9 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
                     // stay strictly below the limit.
                     if (methodData.TotalReferenceMasses >= massListLimit)
                     {
-                        string massListExceed = MassListExceed;
-                        _logger?.LogError(massListExceed);
+                        _logger?.LogError(MassListExceed);
                         _logger?.LogError("Instrument Manager stopped.");
-                        var message = MethodUpdateError + "\n" + massListExceed;
+                        var message = MethodUpdateError + "\n" + MassListExceed;
                         throw new Exception(message);
                     }
 
@@ -220,7 +217,6 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
 
                 //External Instrument Builder Begin
                 using var externalProcess = new Process();
-                bool waitForExit = true;
 
                 string templateFile = options.MethodTemplate;
                 string modificationFile = options.MethodModification;
@@ -262,10 +258,7 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
                 {
                 }
 
-                if (waitForExit)
-                {
-                    externalProcess.WaitForExit();
-                }
+                externalProcess.WaitForExit();
 
                 // A non-zero exit after DoTerminate is expected and not reported. Any other
                 // failure throws with at most the first 200 characters of the captured standard
@@ -273,8 +266,7 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
                 if (externalProcess.ExitCode != 0 && !_calledTerminate)
                 {
                     var errorMessage = _errorBuffer.ToString();
-                    var length = errorMessage.Length;
-                    errorMessage = length > 200 ? errorMessage.Substring(0, 200) : errorMessage;
+                    errorMessage = errorMessage.Length > 200 ? errorMessage.Substring(0, 200) : errorMessage;
                     throw new Exception(errorMessage);
                 }
             }
