@@ -275,15 +275,15 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
             }
         }
 
-        private int AdjustMassList(XElement myList, string massListType, int referenceAllowed, XDocument doc, string massListFilePath)
+        private int AdjustMassList(XElement targetedList, string massListType, int referenceAllowed, XDocument doc, string massListFilePath)
         {
             int adjustedCount = 0;
-            var hashList = myList?.Element("MassList")?.Elements("MassListRecord").ToList();
-            if (hashList == null)
+            var massListRecords = targetedList?.Element("MassList")?.Elements("MassListRecord").ToList();
+            if (massListRecords == null)
             {
                 return adjustedCount;
             }
-            var currentReferenceCount = hashList.Count;
+            var currentReferenceCount = massListRecords.Count;
             // Records after the allowed count are removed in file order, so the list must already
             // be sorted by intensity for the most intense ones to remain.
             if (currentReferenceCount > referenceAllowed)
@@ -292,12 +292,12 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
                 if (referenceAllowed <= 0)
                 {
                     // A limit of zero or less removes every record of this list.
-                    hashList.Remove();
+                    massListRecords.Remove();
                 }
                 else
                 {
                     int adjustedMassListSize = 0;
-                    foreach (var node in hashList)
+                    foreach (var node in massListRecords)
                     {
                         adjustedMassListSize++;
                         if (adjustedMassListSize > referenceAllowed)
