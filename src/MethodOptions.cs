@@ -9,7 +9,8 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument
     internal class MethodOptions
     {
         /// <summary>
-        /// Option values for running the application; none of the code here reads these properties.
+        /// Option values for running the application; GetInfo, Validate, CreateMethodXML and
+        /// InstrumentVersion are never read here.
         /// </summary>
         public bool GetInfo { get; set; }
 
