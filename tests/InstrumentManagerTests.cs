@@ -119,9 +119,9 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument.Tests
             Assert.Contains("for the template.meth method has reached the maximum of 130K", full.Message);
 
             // Append: two masses of room keep the first two inclusion records, none of exclusion,
-            // also where both lists share one parent.
+            // though both lists share one parent.
             WriteTemplate(129990, 8);
-            WriteMassList(new[] { "445.12 1 10 1000", "501.77 2 10 1000", "688.30 3 10 1000" }, new[] { "371.10 5 12 500" }, true);
+            WriteMassList(new[] { "445.12 1 10 1000", "501.77 2 10 1000", "688.30 3 10 1000" }, new[] { "371.10 5 12 500" });
             manager.UpdateMethod(Inject(true));
             Assert.Equal(new[] { "445.12 1 10 1000", "501.77 2 10 1000" }, ReadRecords(Inclusion));
             Assert.Empty(ReadRecords(Exclusion));
@@ -215,17 +215,14 @@ namespace Brimerel.Xcalibur.Service.Module.Instrument.Tests
             return text.ToString();
         }
 
-        private void WriteMassList(IEnumerable<string> inclusion, IEnumerable<string> exclusion, bool oneParent = false)
+        private void WriteMassList(IEnumerable<string> inclusion, IEnumerable<string> exclusion)
         {
             XElement List(string type, IEnumerable<string> records) => new XElement("MassListFilter", new XAttribute("MassListType", type),
                 new XElement("MassList", records.Select(record => record.Split(' ')).Select(values => new XElement("MassListRecord",
                     new XElement("MOverZ", values[0]), new XElement("StartTime", values[1]),
                     new XElement("EndTime", values[2]), new XElement("IntensityThreshold", values[3])))));
-            XElement Modification(params XElement[] lists) => new XElement("Modification", new XElement("Experiment", lists));
-            var modifications = oneParent
-                ? new[] { Modification(List(Inclusion, inclusion), List(Exclusion, exclusion)) }
-                : new[] { Modification(List(Inclusion, inclusion)), Modification(List(Exclusion, exclusion)) };
-            new XDocument(new XElement("MethodModifications", modifications)).Save(MassListPath);
+            new XDocument(new XElement("MethodModifications", new XElement("Modification", new XElement("Experiment",
+                List(Inclusion, inclusion), List(Exclusion, exclusion))))).Save(MassListPath);
         }
 
         private string[] ReadRecords(string type) => XDocument.Load(MassListPath).Descendants("MassListRecord")
